@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using GC.Shared;
 using HarmonyLib;
-using Jotunn.Entities;
 using System;
 using Jotunn.Managers;
 using Jotunn.Utils;

@@ -3,14 +3,12 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using GC.Shared;
 using HarmonyLib;
-using Jotunn.Extensions;
 using System;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace GC.Client.CartCollect
@@ -128,7 +126,7 @@ namespace GC.Client.CartCollect
                 // are read below.
                 c.Load();
                 Inventory inv = c.GetInventory();
-                if (inv == null || !inv.CanAddItem(item)) continue;
+                if (inv == null || !inv.CanAddItem(item, 1)) continue;
                 // With OnlyMatching, an item goes only into a vehicle that already holds an item
                 // of the same name.
                 if (OnlyMatching.Value && !inv.ContainsItemByName(item.m_shared.m_name)) continue;

@@ -822,7 +822,7 @@ internal sealed class CompassView
             Text label = item.Marker.Label;
             Show(item.Marker.Plate, false);
 
-            string text = item.Pin != null && (nameMode == NameMode.All || (nameMode == NameMode.Near && item.Distance <= nameRange))
+            string text = item.Pin != null && (nameMode == NameMode.Always || (nameMode == NameMode.Near && item.Distance <= nameRange))
                 ? PinName(item.Pin, false) : "";
             if (text.Length == 0)
             {

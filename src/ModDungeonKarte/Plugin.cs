@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using GC.Shared;
 using GC.Client.DungeonMap;
 using HarmonyLib;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;

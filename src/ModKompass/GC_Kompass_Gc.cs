@@ -1,8 +1,6 @@
 using BepInEx;
 using GC.Shared;
 using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using System;
@@ -57,7 +55,7 @@ namespace GC.Client.ModKompass
         public static GcModInfo Info => new GcModInfo
         {
             Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe,
-            Seite = GcSeite.Both, Braucht = new string[0], Partner = new string[] { "dungeonkarte" }, Fremd = new string[0],
+            Seite = GcSeite.Beide, Braucht = new string[0], Partner = new string[] { "dungeonkarte" }, Fremd = new string[0],
             AlteConfig = "sollavex.gc_client.cfg", Ausgleich = 0f,
         };
 

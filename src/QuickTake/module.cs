@@ -5,9 +5,7 @@ using BepInEx.Bootstrap;
 using GC.Shared;
 using HarmonyLib;
 using Jotunn.Managers;
-using Jotunn.Extensions;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace GC.Client.QuickTake

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gc = GC.Shared.Gc;
-using Inventory = global::Inventory;
 using ItemData = ItemDrop.ItemData;
 using Object = global::UnityEngine.Object;
-using Vector2i = global::Vector2i;
 
 namespace GC.Client.Sort;
 
