@@ -77,12 +77,12 @@ namespace GC.Client.Tests
             map.Find("Content").Cast<Transform>().Select(t => t.GetComponent<Image>()).ToArray();
 
         // --- compass ---
-        internal static Transform Compass => Hud.instance.m_rootObject.transform.Find("GC_Compass");
-        internal static Text Letter(string text) => Compass.Cast<Transform>().Select(t => t.GetComponent<Text>()).First(t => t != null && t.text == text);
+        internal static Transform Bar => Hud.instance.m_rootObject.transform.Find("GC_Compass");
+        internal static Text Letter(string text) => Bar.Cast<Transform>().Select(t => t.GetComponent<Text>()).First(t => t != null && t.text == text);
         internal static Image[] Icons(string layer) =>
-            Compass.Find(layer).Cast<Transform>().Where(t => t.name == "Icon" && t.gameObject.activeSelf).Select(t => t.GetComponent<Image>()).ToArray();
+            Bar.Find(layer).Cast<Transform>().Where(t => t.name == "Icon" && t.gameObject.activeSelf).Select(t => t.GetComponent<Image>()).ToArray();
         internal static Text[] Labels(string layer) =>
-            Compass.Find(layer).GetComponentsInChildren<Text>().ToArray();
+            Bar.Find(layer).GetComponentsInChildren<Text>().ToArray();
 
         // Holding the modifier (or not), a click on the pin of the open large map.
         internal static void ClickPin(Minimap.PinData pin, params KeyCode[] held)
@@ -126,6 +126,7 @@ namespace GC.Client.Tests
 
         internal static GameObject Panel => UITooltip.m_tooltip == null ? null
             : UITooltip.m_tooltip.transform.parent.Find("GC_CompareTooltip")?.gameObject;
+        internal static bool PanelShown => Panel != null && Panel.activeSelf;
         internal static string PanelText(string part) => Panel.GetComponentsInChildren<TMP_Text>().First(t => t.name == part).text;
 
         internal static Rect Box(GameObject tooltip)
@@ -194,7 +195,7 @@ namespace GC.Client.Tests
 
             // Facing north on a 960 px bar over 180°: N in the middle, NO at +240, S out of view.
             Frames(2);
-            Assert.True(Compass.gameObject.activeSelf);
+            Assert.True(Bar.gameObject.activeSelf);
             Assert.Equal(0f, Letter("N").rectTransform.anchoredPosition.x, 2);
             Assert.Equal(240f, Letter("NO").rectTransform.anchoredPosition.x, 2);
             Assert.False(Letter("S").gameObject.activeSelf);
@@ -211,7 +212,7 @@ namespace GC.Client.Tests
 
             // Modifier + click on the camp on the large map: the golden target, saved for this world.
             Press(KeyCode.M);
-            Assert.False(Compass.gameObject.activeSelf);
+            Assert.False(Bar.gameObject.activeSelf);
             ClickPin(camp, KeyCode.LeftAlt);
             Assert.Equal("Kompass-Ziel: Lager", Said);
             Assert.Equal(Gold, camp.m_iconElement.color);
@@ -243,7 +244,7 @@ namespace GC.Client.Tests
 
             // Hiding the HUD hides the bar.
             Press(KeyCode.LeftControl, KeyCode.F3);
-            Assert.False(Compass.gameObject.activeInHierarchy);
+            Assert.False(Bar.gameObject.activeInHierarchy);
         }
 
         [Fact]
@@ -258,7 +259,7 @@ namespace GC.Client.Tests
             // Hovering the bronze helmet in the open inventory: the panel beside the tooltip names the worn one.
             Press(KeyCode.Tab);
             Hover(bronze);
-            Assert.True(Panel.activeSelf);
+            Assert.True(PanelShown);
             Assert.Equal("<color=#A8A8A8><i>Angelegt:</i></color> $item_helmet_leather", PanelText("Topic"));
             string body = PanelText("Text");
             Assert.Contains("$item_armor: <color=#8CE68C>+2</color>", body);
@@ -281,13 +282,13 @@ namespace GC.Client.Tests
             sword.SetActive(false);
             ItemDrop prefab = sword.AddComponent<ItemDrop>();
             prefab.m_itemData = Item("$item_sword_bronze", Type.OneHandedWeapon, 1f, slash: 35f);
-            Trader trader = new GameObject("Haldor").AddComponent<Trader>();
+            Trader trader = new GameObject("Haendler").AddComponent<Trader>();
             trader.m_items.Add(new Trader.TradeItem { m_prefab = prefab, m_price = 120 });
             Me.m_hovering = trader.gameObject;
             Press(KeyCode.E);
             Assert.True(StoreGui.IsVisible());
             PointAt(StoreGui.instance.m_itemList[0]);
-            Assert.True(Panel.activeSelf);
+            Assert.True(PanelShown);
             Assert.EndsWith("$item_axe_stone", PanelText("Topic"));
             Assert.Contains("$inventory_slash: <color=#8CE68C>+25</color>", PanelText("Text"));
         }

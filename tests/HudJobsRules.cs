@@ -2,10 +2,11 @@ using System;
 using System.Linq;
 using GC.Client.Compass;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using static GC.Client.Tests.HudJobs;
 using Compare = GC.Client.Compare;
-using DungeonMap = GC.Client.DungeonMap.Plugin;
+using DMap = GC.Client.DungeonMap.Plugin;
 using Kompass = GC.Client.Compass.Plugin;
 using Type = ItemDrop.ItemData.ItemType;
 
@@ -19,8 +20,8 @@ namespace GC.Client.Tests
 
         public void Dispose()
         {
-            DungeonMap.Enabled.Value = true;
-            DungeonMap.HideVanillaMinimap.Value = true;
+            DMap.Enabled.Value = true;
+            DMap.HideVanillaMinimap.Value = true;
             Kompass.OtherNames.Value = NameMode.Near;
             Kompass.MaxDistance.Value = 2000;
             Kompass.ShowChecked.Value = false;
@@ -51,7 +52,7 @@ namespace GC.Client.Tests
             Assert.Empty(RoomsOn(SmallMap));
 
             // Switched off: hidden, the game's minimap and large map work as usual.
-            DungeonMap.Enabled.Value = false;
+            DMap.Enabled.Value = false;
             Frames(1);
             Assert.False(SmallMap.gameObject.activeSelf);
             Assert.True(Map.m_smallRoot.activeSelf);
@@ -60,8 +61,8 @@ namespace GC.Client.Tests
             Press(KeyCode.M);
 
             // On, keeping the game's minimap: both show.
-            DungeonMap.Enabled.Value = true;
-            DungeonMap.HideVanillaMinimap.Value = false;
+            DMap.Enabled.Value = true;
+            DMap.HideVanillaMinimap.Value = false;
             Frames(1);
             Assert.True(SmallMap.gameObject.activeSelf);
             Assert.True(Map.m_smallRoot.activeSelf);
@@ -69,11 +70,11 @@ namespace GC.Client.Tests
             // The large dungeon map hides the compass; Escape with it closed opens the pause menu.
             Press(KeyCode.M);
             Assert.True(LargeMap.gameObject.activeSelf);
-            Assert.False(Compass.gameObject.activeSelf);
+            Assert.False(Bar.gameObject.activeSelf);
             Press(KeyCode.Escape);
             Assert.False(Menu.IsVisible());
             Frames(1);
-            Assert.True(Compass.gameObject.activeSelf);
+            Assert.True(Bar.gameObject.activeSelf);
             Press(KeyCode.Escape);
             Assert.True(Menu.IsVisible());
         }
@@ -92,8 +93,8 @@ namespace GC.Client.Tests
             Enter(origin);
             Image[] rooms = RoomsOn(SmallMap);
             Assert.Equal(2, rooms.Length);
-            Assert.Equal(0.25f, rooms[1].color.a, 3);
-            Assert.Equal(Current, rooms[0].color);
+            Assert.Equal(0.25f, rooms[0].color.a, 3);
+            Assert.Equal(Current, rooms[1].color);
 
             // The game saves the character inside the dungeon; after logging in again the rooms come back.
             Me.Save();
@@ -112,7 +113,7 @@ namespace GC.Client.Tests
         public void CompassShowsOnlyWantedPinsAndNamesByTheSetting()
         {
             Map.AddPin(new Vector3(0f, 0f, 100f), Minimap.PinType.Icon0, "Nah", true, false);
-            Map.AddPin(new Vector3(50f, 0f, 600f), Minimap.PinType.Icon1, "Fern", true, false);
+            Map.AddPin(new Vector3(400f, 0f, 400f), Minimap.PinType.Icon1, "Fern", true, false);
             Map.AddPin(new Vector3(-50f, 0f, 50f), Minimap.PinType.Icon2, "Erledigt", true, true);
             Map.AddPin(new Vector3(20f, 0f, 60f), Minimap.PinType.Icon3, "Versteckt", true, false);
             Map.AddPin(new Vector3(30f, 0f, 40f), Minimap.PinType.Shout, "Ruf", false, false);
@@ -137,6 +138,19 @@ namespace GC.Client.Tests
         }
 
         [Fact]
+        public void CompassMovesBelowTheRaidBarWhileARaidRuns()
+        {
+            Frames(1);
+            Assert.Equal(-10f, ((RectTransform)Bar).anchoredPosition.y, 2);
+            RandEventSystem.instance.SetRandomEvent(new RandomEvent { m_name = "raid" }, Vector3.zero);
+            Frames(2);
+            Assert.Equal(-66f, ((RectTransform)Bar).anchoredPosition.y, 2); // 60 px bar + 6 px gap
+            RandEventSystem.instance.SetRandomEvent(null, Vector3.zero);
+            Frames(2);
+            Assert.Equal(-10f, ((RectTransform)Bar).anchoredPosition.y, 2);
+        }
+
+        [Fact]
         public void MapClicksSetAndClearTheTargetOnlyWithTheModifierAndTheTargetIsKeptPerWorld()
         {
             Minimap.PinData mine = Map.AddPin(new Vector3(-200f, 0f, 0f), Minimap.PinType.Icon1, "Mine", true, false);
@@ -148,6 +162,7 @@ namespace GC.Client.Tests
             Assert.Null(Focus.Pin);
 
             // With it, on empty map and no target: told so; a double click there places no pin.
+            Frames(16);
             Input.mousePosition = new Vector3(100f, 100f, 0f);
             Press(KeyCode.LeftAlt, KeyCode.Mouse0);
             Assert.Equal("Hier ist keine Markierung", Said);
@@ -196,7 +211,7 @@ namespace GC.Client.Tests
             {
                 Hover(item);
                 Assert.NotNull(UITooltip.m_tooltip);
-                Assert.True(Panel == null || !Panel.activeSelf);
+                Assert.False(PanelShown);
             }
         }
 
@@ -220,7 +235,7 @@ namespace GC.Client.Tests
             chest.m_shared.m_movementModifier = -0.05f;
             Carry(Item("$item_sword", Type.OneHandedWeapon, slash: 20f), wear: true);
             Carry(Item("$item_shield", Type.Shield), wear: true).m_shared.m_blockPower = 10f;
-            ItemDrop.ItemData axe = Carry(Item("$item_battleaxe", Type.TwoHandedWeapon, 3f, slash: 30f, blunt: 10f));
+            ItemDrop.ItemData axe = Carry(Item("$item_battleaxe", Type.TwoHandedWeapon, 1f, slash: 30f, blunt: 10f));
 
             Press(KeyCode.Tab);
             Hover(chest);
@@ -249,21 +264,21 @@ namespace GC.Client.Tests
 
             Compare.Plugin.Mode.Value = Compare.Activation.Hold;
             Hover(bronze);
-            Assert.False(Panel.activeSelf);
+            Assert.False(PanelShown);
             Frames(1, KeyCode.LeftShift);
-            Assert.True(Panel.activeSelf);
+            Assert.True(PanelShown);
             Frames(4);
-            Assert.False(Panel.activeSelf);
+            Assert.False(PanelShown);
 
             Compare.Plugin.Mode.Value = Compare.Activation.Toggle;
             Frames(1);
-            Assert.True(Panel.activeSelf);
+            Assert.True(PanelShown);
             Press(KeyCode.LeftShift);
             Assert.Equal("Vergleich aus", Said);
-            Assert.False(Panel.activeSelf);
+            Assert.False(PanelShown);
             Press(KeyCode.LeftShift);
             Assert.Equal("Vergleich an", Said);
-            Assert.True(Panel.activeSelf);
+            Assert.True(PanelShown);
         }
     }
 }

@@ -26,7 +26,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
     }
 
@@ -35,23 +34,20 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         // pivot is normalized (0..1) as given; the sprite reports it in pixels, like the engine.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size) };
     }
 
     public class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
     }
 
     // A perspective camera looking along its transform's forward axis.
     public class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None) is { Length: > 0 } c ? c[0] : null;
         public float fieldOfView = 60f;
 
         float Focal => Screen.height * 0.5f / MathF.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
@@ -69,9 +65,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine("[Warnung] " + message);
-        public static void LogError(object message) => System.Console.Error.WriteLine("[Fehler] " + message);
         public static void LogException(Exception exception) => System.Console.Error.WriteLine("[Ausnahme] " + exception);
     }
 }

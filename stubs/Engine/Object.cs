@@ -37,7 +37,6 @@ namespace UnityEngine
             else if (obj is Component c) { c.gameObject.components.Remove(c); c.destroyed = true; }
             else obj.destroyed = true;
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -58,7 +57,6 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         // Deep copy of the hierarchy: fields are copied shallowly, references to objects inside the
         // copied hierarchy point to their copies, UnityEvents start empty (runtime listeners stay behind).

@@ -14,9 +14,11 @@ public partial class Hud : MonoBehaviour
 
     void Awake() { instance = this; }
 
-    // Ctrl+F3 hides and shows the HUD; a tooltip whose element left the screen goes with it.
+    // Ctrl+F3 hides and shows the HUD; the raid bar shows while a raid runs; a tooltip whose element
+    // left the screen goes with it.
     void Update()
     {
+        m_eventBar.SetActive(RandEventSystem.instance != null && RandEventSystem.instance.GetActiveEvent() != null);
         if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.F3))
             m_rootObject.SetActive(!m_rootObject.activeSelf);
         if (UITooltip.m_tooltip != null && (UITooltip.m_current == null || !UITooltip.m_current.isActiveAndEnabled))
@@ -120,12 +122,12 @@ public static partial class GameSession
         menu.AddComponent<Menu>().m_root = menuRoot.transform;
 
         TooltipPrefab = Tooltip();
-        Me(Player.m_localPlayer);
+        LoadCharacter(Player.m_localPlayer);
         Store(canvas.transform);
     }
 
     // The local player's character data from the profile, and its bare hands.
-    static void Me(Player player)
+    static void LoadCharacter(Player player)
     {
         player.m_customData = new Dictionary<string, string>(Player.s_profileData);
         var hands = new GameObject("PlayerUnarmed");

@@ -242,7 +242,7 @@ public partial class Player
 
 public partial class InventoryGrid
 {
-    // Each frame every slot's tooltip gets the text of the item on it.
+    // Each frame the tooltip of the slot under the pointer is made for the item on it.
     void Update()
     {
         if (m_inventory == null) return;
@@ -256,8 +256,8 @@ public partial class InventoryGrid
                 ((RectTransform)element.transform).sizeDelta = new Vector2(64f, 64f);
             }
             ItemDrop.ItemData item = m_inventory.GetItemAt(element.Position.x, element.Position.y);
-            if (item != null) CreateItemTooltip(item, tooltip);
-            else tooltip.Set("", "");
+            if (item == null) tooltip.Set("", "");
+            else if (tooltip.Hovered()) CreateItemTooltip(item, tooltip);
         }
     }
 

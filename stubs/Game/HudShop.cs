@@ -53,7 +53,7 @@ public partial class UITooltip : MonoBehaviour
         tip.position = new Vector3(x + tip.pivot.x * size.x, y - (1f - tip.pivot.y) * size.y, 0f);
     }
 
-    bool Hovered()
+    internal bool Hovered()
     {
         if (!(transform is RectTransform rt)) return false;
         rt.GetWorldCorners(corners);
@@ -92,12 +92,6 @@ public partial class StoreGui : MonoBehaviour
         FillList();
     }
 
-    public void Hide()
-    {
-        m_rootPanel.SetActive(false);
-        m_trader = null;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FillList()
     {
@@ -132,7 +126,6 @@ public partial class Trader : MonoBehaviour, Interactable
         public string m_tooltip = "";
     }
 
-    public string m_name = "$npc_trader";
     public List<TradeItem> m_items = new List<TradeItem>();
 
     public bool Interact(Humanoid user, bool hold, bool alt)
