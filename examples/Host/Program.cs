@@ -17,4 +17,4 @@ GameSession.Open();
 for (int frame = 0; frame < 300; frame++) EngineLoop.Frame();
 
 foreach (string file in Directory.GetFiles(config, "*.cfg"))
-    System.Console.WriteLine($"Config-Datei geschrieben: {Path.GetFileName(file)}");
+    System.Console.WriteLine($"Config-Datei: {Path.GetFileName(file)}");
