@@ -1,6 +1,5 @@
 // Stand-in for the engine's physics queries: Collider (with a radius), Rigidbody, Physics, LayerMask.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

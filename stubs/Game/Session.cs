@@ -12,6 +12,8 @@ public static partial class GameSession
     public static void Open()
     {
         EngineLoop.Reset();
+        // The way back through the main menu: a frame without a world or a player.
+        EngineLoop.Frame();
         UnifiedPopup.Clear();
         Player.m_enableAutoPickup = true;
         OpenWorld();
