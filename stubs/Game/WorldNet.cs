@@ -72,7 +72,6 @@ public partial class ZDO
     public string GetString(string name, string defaultValue = "") => Read(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Read(name, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Read(name, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => Read(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Read(name, defaultValue);
 }
 
