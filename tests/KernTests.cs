@@ -57,6 +57,7 @@ namespace GC.Client.Tests
             Assert.Contains(Log.Lines, l => l.Contains("GC_Sortieren] Alte Einstellungen aus sollavex.gc_client.cfg übernommen: 1"));
             Assert.Contains(Log.Lines, l => l.Contains("GC_Vernichten] Alte Einstellungen aus sollavex.gc_client.cfg übernommen: 1"));
             Assert.Contains(Log.Lines, l => l.Contains("GC_Kompass] Alte Einstellungen aus sollavex.gc_client.cfg übernommen: 0"));
+            Assert.Contains("SortMode = Name", File.ReadAllText(Path.Combine(Plugins.ConfigDir, "sollavex.gc.sortieren.cfg")));
 
             File.Delete(Path.Combine(Plugins.ConfigDir, "test.gc.probe.cfg"));
             Probe first = Probe.Start();

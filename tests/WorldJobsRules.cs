@@ -69,7 +69,7 @@ namespace GC.Client.Tests
             Assert.Equal(3, Count(cart, "$item_wood"));
 
             ZNetScene.instance.Destroy(cart.gameObject);
-            Container ship = Vehicle("Karve", 3f, Item("Stone", 1));
+            Container ship = Vehicle("Boat", 3f, Item("Stone", 1));
             Cart.IncludeShips.Value = false;
             PickUp("Stone", 3);
             Assert.Equal(7, Mine("$item_stone"));
@@ -157,7 +157,7 @@ namespace GC.Client.Tests
         {
             Doors.ExcludedPrefabs.Value = " wood_gate ,, Tor";   // with a harmless slip
             GameObject byHand = Place("wood_door", 0f, 3f);
-            GameObject keyed = Place("crypt_door", 2f, 0f);
+            GameObject keyed = Place("locked_door", 2f, 0f);
             GameObject gate = Place("wood_gate", -2f, 0f);
             GameObject stuck = Place("wood_door", 0f, -2f);
             stuck.GetComponent<Door>().m_canNotBeClosed = true;
@@ -175,22 +175,22 @@ namespace GC.Client.Tests
         public void Tueren_DangerStopsOpeningAndClosesTheModulesDoors()
         {
             GameObject door = Place("wood_door", 0f, 10f);
-            BaseAI greyling = Place("Greyling", 15f, 10f).GetComponent<BaseAI>();
+            BaseAI raider = Place("Raider", 15f, 10f).GetComponent<BaseAI>();
             WalkTo(0f, 8f);
             Assert.NotEqual(0, State(door));
 
-            greyling.SetAlerted(true);
+            raider.SetAlerted(true);
             Frames(0.4f);
             Assert.Equal(0, State(door));
             WalkTo(0f, 9.5f);
             Assert.Equal(0, State(door));
 
-            greyling.SetAlerted(false);
+            raider.SetAlerted(false);
             Frames(0.4f);
             Assert.NotEqual(0, State(door));
 
             // A raid around the player: the door stays open while the player stands in it.
-            RandEventSystem.instance.SetRandomEvent(new RandomEvent { m_name = "army_eikthyr" }, Me.transform.position);
+            RandEventSystem.instance.SetRandomEvent(new RandomEvent { m_name = "raid" }, Me.transform.position);
             Frames(0.4f);
             Assert.NotEqual(0, State(door));
             WalkTo(0f, 8f);

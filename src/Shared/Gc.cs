@@ -68,7 +68,7 @@ namespace GC.Shared
 
         /// <summary>Kommaliste: getrimmt, leere Teile fallen weg.</summary>
         public static HashSet<string> ParseList(string list) =>
-            new HashSet<string>((list ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0), StringComparer.OrdinalIgnoreCase);
+            new HashSet<string>((list ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0));
 
         public static string PrefabName(GameObject go) => Utils.GetPrefabName(go);
     }
@@ -104,24 +104,6 @@ namespace GC.Shared
             button.onClick.RemoveAllListeners();
             button.onClick.AddListener(onClick);
             button.gameObject.SetActive(true);
-            return button;
-        }
-
-        /// <summary>Ein schlichter Knopf, der das Rechteck zwischen anchorMin und anchorMax füllt, mit Beschriftung.</summary>
-        public static Button CreateButton(Transform parent, string name, string label, Vector2 anchorMin, Vector2 anchorMax, UnityAction onClick)
-        {
-            var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
-            go.transform.SetParent(parent, false);
-            var rt = (RectTransform)go.transform;
-            rt.anchorMin = anchorMin;
-            rt.anchorMax = anchorMax;
-            rt.offsetMin = new Vector2(2f, 1f);
-            rt.offsetMax = new Vector2(-2f, -1f);
-            go.GetComponent<Image>().color = new Color(0.25f, 0.2f, 0.15f, 1f);
-            CreateLabel(go.transform, label, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 16, TextAnchor.MiddleCenter,
-                Color.white, false).raycastTarget = false;
-            Button button = go.GetComponent<Button>();
-            button.onClick.AddListener(onClick);
             return button;
         }
 

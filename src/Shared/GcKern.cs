@@ -133,7 +133,7 @@ namespace GC.Shared
         /// <summary>Die Gruppe des Moduls im Menü GC Option; label macht aus einer Kennung den Text.</summary>
         public GcMenuGroup MenuGroup(Func<string, string> label, object unused = null)
         {
-            Group = new GcMenuGroup(this, label);
+            Group = new GcMenuGroup(label);
             return Group;
         }
     }
@@ -152,14 +152,12 @@ namespace GC.Shared
     /// <summary>Die Einträge eines Moduls im Menü GC Option, in der Reihenfolge der Aufrufe.</summary>
     public class GcMenuGroup
     {
-        internal readonly GcModule Module;
         internal readonly Func<string, string> Label;
         internal GcMenuEntry MainEntry;
         internal readonly List<GcMenuEntry> Subs = new List<GcMenuEntry>();
 
-        internal GcMenuGroup(GcModule module, Func<string, string> label)
+        internal GcMenuGroup(Func<string, string> label)
         {
-            Module = module;
             Label = label ?? (id => id);
         }
 

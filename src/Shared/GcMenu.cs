@@ -4,6 +4,7 @@ using System.Globalization;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace GC.Shared
@@ -16,6 +17,7 @@ namespace GC.Shared
     {
         const float RowHeight = 28f, ColumnWidth = 600f, Top = 60f;
         static readonly NumberFormatInfo German = new NumberFormatInfo { NumberDecimalSeparator = "," };
+        static readonly Color Title = new Color(1f, 0.631f, 0.235f, 1f);
         static readonly List<(GcMenuEntry Entry, Text Value)> rows = new List<(GcMenuEntry, Text)>();
         static GameObject root;
         static GcMenuEntry capturing;
@@ -48,7 +50,7 @@ namespace GC.Shared
             rt.offsetMax = new Vector2(-40f, -40f);
             root.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.85f);
             GcUi.CreateLabel(root.transform, GcLoc.Get("gcm_title"), new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -50f),
-                new Vector2(0f, -10f), 30, TextAnchor.MiddleCenter, GUIManager.Instance.ValheimOrange, true);
+                new Vector2(0f, -10f), 30, TextAnchor.MiddleCenter, Title, true);
 
             float x = 20f, y = -Top;
             foreach (GcModule module in GcKern.Modules)
@@ -76,20 +78,20 @@ namespace GC.Shared
             rt.sizeDelta = new Vector2(ColumnWidth - 30f - indent, RowHeight - 2f);
             y -= RowHeight;
             GcUi.CreateLabel(row.transform, entry.Label, Vector2.zero, new Vector2(0.55f, 1f), Vector2.zero, Vector2.zero,
-                main ? 20 : 16, TextAnchor.MiddleLeft, main ? GUIManager.Instance.ValheimOrange : Color.white, false).name = "Name";
+                main ? 20 : 16, TextAnchor.MiddleLeft, main ? Title : Color.white, false).name = "Name";
 
             Type type = entry.Entry.SettingType;
             Text value;
             if (type == typeof(int) || type == typeof(float))
             {
-                GcUi.CreateButton(row.transform, "Minus", "-", new Vector2(0.55f, 0f), new Vector2(0.62f, 1f), () => Step(entry, -1));
-                GcUi.CreateButton(row.transform, "Plus", "+", new Vector2(0.93f, 0f), Vector2.one, () => Step(entry, 1));
+                CreateButton(row.transform, "Minus", "-", new Vector2(0.55f, 0f), new Vector2(0.62f, 1f), () => Step(entry, -1));
+                CreateButton(row.transform, "Plus", "+", new Vector2(0.93f, 0f), Vector2.one, () => Step(entry, 1));
                 value = GcUi.CreateLabel(row.transform, "", new Vector2(0.62f, 0f), new Vector2(0.93f, 1f), Vector2.zero, Vector2.zero,
                     16, TextAnchor.MiddleCenter, Color.white, false);
                 value.name = "Wert";
             }
             else if (type == typeof(bool) || type.IsEnum || type == typeof(KeyboardShortcut))
-                value = GcUi.CreateButton(row.transform, "Wert", "", new Vector2(0.55f, 0f), Vector2.one, () => Press(entry))
+                value = CreateButton(row.transform, "Wert", "", new Vector2(0.55f, 0f), Vector2.one, () => Press(entry))
                     .GetComponentInChildren<Text>();
             else
             {
@@ -98,6 +100,24 @@ namespace GC.Shared
                 value.name = "Wert";
             }
             rows.Add((entry, value));
+        }
+
+        /// <summary>Ein schlichter Knopf, der das Rechteck zwischen anchorMin und anchorMax füllt, mit Beschriftung.</summary>
+        static Button CreateButton(Transform parent, string name, string label, Vector2 anchorMin, Vector2 anchorMax, UnityAction onClick)
+        {
+            var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
+            go.transform.SetParent(parent, false);
+            var rt = (RectTransform)go.transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.offsetMin = new Vector2(2f, 1f);
+            rt.offsetMax = new Vector2(-2f, -1f);
+            go.GetComponent<Image>().color = new Color(0.25f, 0.2f, 0.15f, 1f);
+            GcUi.CreateLabel(go.transform, label, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 16, TextAnchor.MiddleCenter,
+                Color.white, false).raycastTarget = false;
+            Button button = go.GetComponent<Button>();
+            button.onClick.AddListener(onClick);
+            return button;
         }
 
         static bool Blocked(GcMenuEntry entry) => entry.Blocked != null && entry.Blocked();

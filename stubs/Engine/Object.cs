@@ -200,7 +200,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.Find(c => c is T) is T t ? t : default;
-        public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
 
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
@@ -238,7 +237,6 @@ namespace UnityEngine
         public override string name { get => go.name; set => go.name = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);

@@ -156,8 +156,8 @@ public partial class Inventory
         return new Vector2i(-1, -1);
     }
 
-    // Fills partial stacks of the same name and world level first, then puts the rest (the item
-    // itself) on the first empty slot. Adds only what fits; true when all of it went in.
+    // Fills partial stacks of the same name and world level first, then puts the rest on
+    // empty slots, the item itself on the first one. Adds only what fits; true when all of it went in.
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
@@ -170,16 +170,14 @@ public partial class Inventory
             stack.m_stack += room;
             left -= room;
         }
-        if (left > 0)
+        ItemDrop.ItemData piece = item;
+        for (Vector2i slot = FindEmptySlot(); left > 0 && slot.x >= 0; slot = FindEmptySlot())
         {
-            Vector2i slot = FindEmptySlot();
-            if (slot.x >= 0)
-            {
-                item.m_stack = left;
-                item.m_gridPos = slot;
-                m_inventory.Add(item);
-                left = 0;
-            }
+            if (m_inventory.Contains(piece)) piece = piece.Clone();
+            piece.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
+            piece.m_gridPos = slot;
+            m_inventory.Add(piece);
+            left -= piece.m_stack;
         }
         Changed();
         return left <= 0;

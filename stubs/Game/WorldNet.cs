@@ -66,7 +66,6 @@ public partial class ZDO
     public void Set(string name, string value) => Write(name, value);
     public void Set(string name, int value) => Write(name, value);
     public void Set(string name, long value) => Write(name, value);
-    public void Set(string name, float value) => Write(name, value);
     public void Set(string name, bool value) => Write(name, value);
 
     public string GetString(string name, string defaultValue = "") => Read(name, defaultValue);
@@ -134,7 +133,7 @@ public partial class Game : MonoBehaviour
 
     void Awake() => instance = this;
 
-    // Logging out: the game saves and leaves the world.
+    // Logging out: from here on the game is shutting down.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown()
     {

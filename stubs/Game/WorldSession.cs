@@ -63,7 +63,7 @@ public static partial class GameSession
         GameObject turnip = Item("Turnip", "$item_turnip", 50, 0.3f, 0);
         GameObject raspberry = Item("Raspberry", "$item_raspberries", 50, 0.1f, 0);
         GameObject flint = Item("Flint", "$item_flint", 30, 1f, 0);
-        GameObject key = Item("CryptKey", "$item_cryptkey", 1, 0.1f, 0);
+        GameObject key = Item("DoorKey", "$item_doorkey", 1, 0.1f, 0);
 
         Plant("sapling_carrot", Crop("Pickable_Carrot", carrot, 1, false));
         Plant("sapling_turnip", Crop("Pickable_Turnip", turnip, 1, false));
@@ -72,20 +72,20 @@ public static partial class GameSession
 
         Prefab("wood_door", "piece", typeof(Door));
         Prefab("wood_gate", "piece", typeof(Door));
-        Prefab("crypt_door", "piece", typeof(Door)).GetComponent<Door>().m_keyItem = key.GetComponent<ItemDrop>();
+        Prefab("locked_door", "piece", typeof(Door)).GetComponent<Door>().m_keyItem = key.GetComponent<ItemDrop>();
         Prefab("portal_wood", "piece", typeof(TeleportWorld));
-        Prefab("guard_stone", "piece", typeof(PrivateArea));
+        Prefab("ward", "piece", typeof(PrivateArea));
 
         Container cart = Prefab("Cart", "vehicle", typeof(Vagon), typeof(Container)).GetComponent<Container>();
         cart.m_name = "$tool_cart";
         cart.m_width = 6;
         cart.m_height = 3;
-        Container ship = Prefab("Karve", "vehicle", typeof(Ship), typeof(Container)).GetComponent<Container>();
-        ship.m_name = "$ship_karve";
+        Container ship = Prefab("Boat", "vehicle", typeof(Ship), typeof(Container)).GetComponent<Container>();
+        ship.m_name = "$ship_boat";
         ship.m_width = 2;
         ship.m_height = 2;
 
-        Prefab("Greyling", "character", typeof(Character), typeof(BaseAI));
+        Prefab("Raider", "character", typeof(Character), typeof(BaseAI));
         Prefab("Deer", "character", typeof(Character), typeof(AnimalAI)).GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
 
         sceneObject.SetActive(true);
