@@ -115,8 +115,8 @@ namespace GC.Client.Tests
         public void Einsammeln_PickedUpStackGoesIntoTheCartNearby()
         {
             Container cart = Vehicle("Cart", 4f, Item("Wood", 10));
-            ItemDrop drop = Drop("Wood", 30, 1f);
-            Frames(1f);   // the player's auto pickup takes it
+            ItemDrop drop = Drop("Wood", 30, 0.6f);
+            Frames(1f);   // the player's auto pickup pulls it in, the last step no further than the player, and takes it
             Assert.True(drop == null);
             Assert.Equal(40, Count(cart, "$item_wood"));
             Assert.Equal(0, Mine("$item_wood"));

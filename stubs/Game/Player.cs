@@ -130,7 +130,7 @@ public partial class Player : Humanoid
             float distance = Vector3.Distance(drop.transform.position, center);
             if (distance > m_autoPickupRange) continue;
             if (distance < 0.3f) Pickup(drop.gameObject);
-            else drop.transform.position += (center - drop.transform.position).normalized * 15f * dt;
+            else drop.transform.position += (center - drop.transform.position).normalized * Mathf.Min(15f * dt, distance);
         }
     }
 }
