@@ -86,7 +86,8 @@ namespace GC.Client.Tests
             Container cart = Vehicle("Cart", -3f, Item("Wood", 1));
             GameObject door = Place("wood_door", 0f, 10f);
 
-            EngineLoop.Frame(0.05f, KeyCode.F7, KeyCode.F6);
+            EngineLoop.Frame(0.05f, KeyCode.F7);
+            EngineLoop.Frame(0.05f, KeyCode.F6);
             Assert.Contains(GcLoc.Get("gcc_paused"), Shown);
             Assert.Contains(GcLoc.Get("gcad_paused"), Shown);
             PickUp("Wood", 2);
@@ -94,7 +95,8 @@ namespace GC.Client.Tests
             WalkTo(0f, 8f);
             Assert.Equal(0, State(door));
 
-            EngineLoop.Frame(0.05f, KeyCode.F7, KeyCode.F6);
+            EngineLoop.Frame(0.05f, KeyCode.F7);
+            EngineLoop.Frame(0.05f, KeyCode.F6);
             Assert.Contains(GcLoc.Get("gcc_resumed"), Shown);
             Assert.Contains(GcLoc.Get("gcad_resumed"), Shown);
             Frames(0.4f);

@@ -4,6 +4,7 @@ using BepInEx.Logging;
 using GC.Shared;
 using HarmonyLib;
 using System;
+using System.Linq;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
@@ -84,8 +85,10 @@ namespace GC.Client.CarryLimit
                     case Activation.Always: return true;
                     default:
                         // Hold mode: ignored while text input is active and when no main key is
-                        // bound, so an unbound key never counts as held.
-                        return !Gc.TextInputActive() && Key.Value.MainKey != KeyCode.None && Key.Value.IsPressed();
+                        // bound, so an unbound key never counts as held. The shortcut's keys count
+                        // as held whatever else is held, E to pick up included.
+                        return !Gc.TextInputActive() && Key.Value.MainKey != KeyCode.None
+                            && Input.GetKey(Key.Value.MainKey) && Key.Value.Modifiers.All(Input.GetKey);
                 }
             }
         }

@@ -234,9 +234,15 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => keys != null && keys.Length > 0 ? keys[0] : KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
 
-        // The main key went down this frame while the modifiers are held.
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
+        // The main key went down this frame while the modifiers, and no other key but mouse buttons, are held.
+        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && OnlyOwnHeld();
+        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && OnlyOwnHeld();
+
+        bool OnlyOwnHeld()
+        {
+            KeyCode[] own = keys;
+            return Enum.GetValues<KeyCode>().All(k => own.Contains(k) ? Input.GetKey(k) : k >= KeyCode.Mouse0 || !Input.GetKey(k));
+        }
 
         public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", keys);
 
