@@ -4,10 +4,12 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using GC.Client.Sort;
+using GC.Shared;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using Doors = GC.Client.AutoDoor.Plugin;
 using Harvest = GC.Client.MassHarvest.Plugin;
 using SortPlugin = GC.Client.Sort.Plugin;
 
@@ -24,7 +26,7 @@ namespace GC.Client.Tests
             Chainloader.PluginInfos.Remove(SortPlugin.Guid);
             SortPlugin.Enabled.Value = true;
             SortPlugin.Mode.Value = SortMode.Name;
-            SortPlugin.SortPlayerKey.Value = new KeyboardShortcut(KeyCode.None);
+            Doors.ToggleKey.Value = new KeyboardShortcut(KeyCode.None);
             Harvest.Radius.Value = 2.5f;
         }
 
@@ -66,14 +68,21 @@ namespace GC.Client.Tests
             Click("sort_mode/Wert");
             Assert.Equal(SortMode.Name, SortPlugin.Mode.Value);
 
-            // A key entry waits and takes the next key pressed.
-            Click("sort_key_player/Wert");
+            // A key entry waits and takes the next key pressed, which only binds it: the doors
+            // pause at a later press.
+            Click("autodoor_key/Wert");
             EngineLoop.Frame();
-            Assert.Equal("Taste drücken …", Shown("sort_key_player"));
-            EngineLoop.Frame(0.02f, KeyCode.K);
-            Assert.Equal(KeyCode.K, SortPlugin.SortPlayerKey.Value.MainKey);
-            Assert.Equal("K", Shown("sort_key_player"));
-            Assert.Contains("SortInventoryKey = K", File("sollavex.gc.sortieren"));
+            Assert.Equal("Taste drücken …", Shown("autodoor_key"));
+            EngineLoop.Frame(0.02f, KeyCode.J);
+            Assert.Equal(KeyCode.J, Doors.ToggleKey.Value.MainKey);
+            Assert.Equal("J", Shown("autodoor_key"));
+            Assert.Contains("ToggleKey = J", File("sollavex.gc.tueren"));
+            Assert.DoesNotContain(MessageHud.instance.m_shown, m => m.text == GcLoc.Get("gcad_paused"));
+            EngineLoop.Frame();
+            EngineLoop.Frame(0.02f, KeyCode.J);
+            Assert.Contains(MessageHud.instance.m_shown, m => m.text == GcLoc.Get("gcad_paused"));
+            EngineLoop.Frame();
+            EngineLoop.Frame(0.02f, KeyCode.J);   // and resume
 
             // With the standalone GC_Sort loaded, the group is taken over and can't be switched.
             SortPlugin.Enabled.Value = true;

@@ -47,7 +47,8 @@ namespace GC.Shared
             Log.LogInfo($"GC_Kern 1.8.0 bereit: Menütaste {MenuKey.Value}, höchste Stufe {MaxStufe.Value}");
         }
 
-        private void Update() => GcMenu.Tick();
+        // Nach den Updates der Module: eine eben gesetzte Taste zählt erst ab dem nächsten Druck.
+        private void LateUpdate() => GcMenu.Tick();
 
         /// <summary>
         /// Meldet ein Modul an. Meldet sich dasselbe Plugin erneut an, ersetzt das neue Modul das
