@@ -316,7 +316,7 @@ namespace GC.Client.Compass
 }
 namespace GC.Client
 {
-	internal static class ClientPlugin
+	internal static class TrashState
 	{
 		internal static ManualLogSource Log;
 
@@ -363,7 +363,7 @@ namespace GC.Client.Trash
 			{
 				if (Enabled.Value && !Blocked)
 				{
-					return ClientPlugin.Allowed;
+					return TrashState.Allowed;
 				}
 				return false;
 			}
@@ -371,7 +371,7 @@ namespace GC.Client.Trash
 
 		internal static void Init(ConfigFile Config, Harmony harmony)
 		{
-			Log = ClientPlugin.Log;
+			Log = TrashState.Log;
 			Enabled = Gc.Bind(Config, "1 - Trash", "Enabled", true, "Funktion ein- oder ausschalten (auch im Menü GC Option).");
 			Confirm = Gc.Bind(Config, "1 - Trash", "Confirm", true, "Vor dem Vernichten nachfragen.");
 			ShowButton = Gc.Bind(Config, "1 - Trash - Interface", "ShowButton", true, "Button 'Vernichten' am Spielerinventar anzeigen.");
@@ -543,8 +543,8 @@ namespace GC.Client.ModVernichten
 		private void Awake()
 		{
 			Module = GcKern.Register(this, Logger, GcMod.Info);
-			ClientPlugin.Log = Logger;
-			ClientPlugin.Module = Module;
+			TrashState.Log = Logger;
+			TrashState.Module = Module;
 			Harmony harmony = new Harmony("sollavex.gc.vernichten");
 			GC.Client.Trash.Plugin.Init(base.Config, harmony);
 			// Old settings are taken over after Init has bound the entries they are copied into.

@@ -36,13 +36,13 @@ namespace GC.Client.CarryLimit
         /// stays false.
         /// </summary>
         internal static bool Blocked => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Guid);
-        internal static bool On => Enabled.Value && !Blocked && ClientState2.Allowed;
+        internal static bool On => Enabled.Value && !Blocked && CarryLimitState.Allowed;
 
         private static bool toggledOn;
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = ClientState2.Log;
+            Log = CarryLimitState.Log;
 
             Enabled = Gc.Bind(Config, Section, "Enabled", true,
                 "Funktion ein- oder ausschalten (auch im Menü GC Option).");

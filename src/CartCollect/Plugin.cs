@@ -35,13 +35,13 @@ namespace GC.Client.CartCollect
         /// True when a plugin under this module's own Guid is loaded; the module then stays off.
         /// </summary>
         internal static bool Blocked => Chainloader.PluginInfos.ContainsKey(Guid);
-        internal static bool On => Enabled.Value && !Blocked && ClientState3.Allowed;
+        internal static bool On => Enabled.Value && !Blocked && CartCollectState.Allowed;
 
         internal static MethodInfo canUseCargo = null;
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = ClientState3.Log;
+            Log = CartCollectState.Log;
             Enabled = Gc.Bind(Config, "5 - CartCollect", "Enabled", true, "Funktion ein- oder ausschalten (auch im Menü GC Option).");
             Range = Gc.Bind(Config, "5 - CartCollect", "Range", 10f, "Suchradius in Metern um den Spieler.", new AcceptableValueRange<float>(2f, 30f));
             OnlyMatching = Gc.Bind(Config, "5 - CartCollect", "OnlyMatchingItems", true, "Nur Items, die im Fahrzeug schon liegen (Holz zu Holz, Stein zu Stein). " +

@@ -22,8 +22,8 @@ namespace GC.Client.ModEinsammeln
             // Registration comes first because the module is used for settings, menu and guarded
             // updates below.
             Module = GcKern.Register(this, Logger, GcMod.Info);
-            ClientState3.Log      = Logger;
-            ClientState3.Module   = Module;
+            CartCollectState.Log      = Logger;
+            CartCollectState.Module   = Module;
 
             var harmony = new Harmony(GcMod.Guid);
             // CartCollect must set up its config entries before the menu below references them.

@@ -20,8 +20,8 @@ namespace GC.Client.ModKisteLeeren
         private void Awake()
         {
             Module = GcKern.Register(this, Logger, GcMod.Info);
-            ClientState4.Log = Logger;
-            ClientState4.Module = Module;
+            QuickTakeState.Log = Logger;
+            QuickTakeState.Module = Module;
             Harmony harmony = new Harmony(GcMod.Guid);
             GC.Client.QuickTake.Plugin.Init(Config, harmony);
             // Old settings are taken over only after Init has bound the entries, and before the
@@ -79,7 +79,7 @@ namespace GC.Client.ModKisteLeeren
 
 namespace GC.Client
 {
-    internal static class ClientState4
+    internal static class QuickTakeState
     {
         internal static BepInEx.Logging.ManualLogSource Log;
         internal static GcModule Module;

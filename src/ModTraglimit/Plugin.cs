@@ -32,11 +32,11 @@ namespace GC.Client.ModTraglimit
 
         private void Awake()
         {
-            // Module, Log and ClientState2 have to be set before CarryLimit.Init and the patches
+            // Module, Log and CarryLimitState have to be set before CarryLimit.Init and the patches
             // can use them.
             Module = GcKern.Register(this, Logger, GcMod.Info);
-            ClientState2.Log = Logger;
-            ClientState2.Module = Module;
+            CarryLimitState.Log = Logger;
+            CarryLimitState.Module = Module;
 
             Harmony harmony = new Harmony(GcMod.Guid);
 

@@ -22,11 +22,11 @@ namespace GC.Client.QuickTake
         internal static ConfigEntry<KeyCode> Modifier = null;
 
         internal static bool Blocked => Chainloader.PluginInfos.ContainsKey(Guid);
-        internal static bool On => Enabled.Value && !Blocked && ClientState4.Allowed;
+        internal static bool On => Enabled.Value && !Blocked && QuickTakeState.Allowed;
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = ClientState4.Log;
+            Log = QuickTakeState.Log;
             Enabled = Gc.Bind(Config, "3 - QuickTake", "Enabled", true, "Kiste mit Umschalt+E leeren, ohne sie zu öffnen (auch im Menü GC Option).");
             Modifier = Gc.Bind(Config, "3 - QuickTake", "TakeAllModifier", KeyCode.LeftShift, "Diese Taste halten und eine Kiste benutzen (E): alles nehmen statt öffnen.");
         }

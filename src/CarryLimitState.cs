@@ -7,7 +7,7 @@ namespace GC.Client
     /// <summary>
     /// Log und Modul des Traglimits, für den Zugriff aus den übrigen Teilen.
     /// </summary>
-    internal static class ClientState2
+    internal static class CarryLimitState
     {
         internal static ManualLogSource Log;
         internal static GcModule Module;

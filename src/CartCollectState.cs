@@ -6,7 +6,7 @@ namespace GC.Client
     /// <summary>
     /// Holds the log and module for code of this plugin that has no direct reference to it.
     /// </summary>
-    internal static class ClientState3
+    internal static class CartCollectState
     {
         internal static ManualLogSource Log;
         internal static GcModule Module;
