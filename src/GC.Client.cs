@@ -10,7 +10,6 @@ using Jotunn.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Object = UnityEngine.Object;
 
 namespace GC.Client.CarryLimit
 {
@@ -81,7 +80,7 @@ namespace GC.Client.Compare
 				return;
 			}
 			searched = true;
-			if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("randyknapp.mods.epicloot", out var info) || info.Instance == null)
+			if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Guid, out var info) || info.Instance == null)
 			{
 				return;
 			}
@@ -91,7 +90,7 @@ namespace GC.Client.Compare
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)$"Ausrüstungs-Vergleich: EpicLoot {info.Metadata.Version} passt nicht ganz, Vergleich ohne die fehlenden Teile ({ex.GetBaseException().Message}).");
+				Plugin.Log.LogWarning($"Ausrüstungs-Vergleich: EpicLoot {info.Metadata.Version} passt nicht ganz, Vergleich ohne die fehlenden Teile ({ex.GetBaseException().Message}).");
 			}
 		}
 
@@ -134,7 +133,7 @@ namespace GC.Client.Compare
 			// The log reports which of the three ways of hiding EpicLoot's own comparison will
 			// apply, in the same order of preference used elsewhere.
 			string text = ((clearComparison != null) ? "abschalten über TooltipBoxPatches.ClearComparison" : ((comparison != null) ? "ausblenden über PatchOnHoverFix.ComparisonTT" : "ausblenden über das Kind „ComparisonCanvas“ (Ersatz)"));
-			Plugin.Log.LogInfo((object)("Ausrüstungs-Vergleich: EpicLoot " + info.Metadata.Version + ". Gefunden: " + string.Join(", ", found) + ". Fehlt: " + ((missing.Count == 0) ? "nichts" : string.Join(", ", missing)) + ". EpicLoots eigenen Vergleich " + text + "."));
+			Plugin.Log.LogInfo("Ausrüstungs-Vergleich: EpicLoot " + info.Metadata.Version + ". Gefunden: " + string.Join(", ", found) + ". Fehlt: " + ((missing.Count == 0) ? "nichts" : string.Join(", ", missing)) + ". EpicLoots eigenen Vergleich " + text + ".");
 
 			void Note(object member, string name)
 			{
@@ -159,7 +158,7 @@ namespace GC.Client.Compare
 					player,
 					item,
 					damage,
-					coinBonus?.Invoke(null, new object[1] { player }) ?? ((object)0f)
+					coinBonus?.Invoke(null, new object[1] { player }) ?? 0f
 				});
 				magicDamage.Invoke(null, args);
 				// Reflection Invoke writes ref/out results back into the args array, so the
@@ -181,7 +180,7 @@ namespace GC.Client.Compare
 				// mismatched EpicLoot build logs one warning instead of throwing on every
 				// comparison.
 				magicDamage = null;
-				Plugin.Log.LogWarning((object)("Ausrüstungs-Vergleich: EpicLoots Schadensrechnung passt nicht zu dieser EpicLoot-Fassung, Vergleich ohne magischen Schaden (" + ex.GetBaseException().Message + ")."));
+				Plugin.Log.LogWarning("Ausrüstungs-Vergleich: EpicLoots Schadensrechnung passt nicht zu dieser EpicLoot-Fassung, Vergleich ohne magischen Schaden (" + ex.GetBaseException().Message + ").");
 			}
 		}
 
@@ -255,7 +254,7 @@ namespace GC.Client.Compare
 			catch (Exception ex)
 			{
 				clearComparison = null;
-				Plugin.Log.LogWarning((object)("Ausrüstungs-Vergleich: EpicLoots Vergleich ließ sich nicht abschalten, er wird nur noch ausgeblendet (" + ex.GetBaseException().Message + ")."));
+				Plugin.Log.LogWarning("Ausrüstungs-Vergleich: EpicLoots Vergleich ließ sich nicht abschalten, er wird nur noch ausgeblendet (" + ex.GetBaseException().Message + ").");
 			}
 		}
 
@@ -271,8 +270,8 @@ namespace GC.Client.Compare
 			GameObject gameObject = comparison?.GetValue(null) as GameObject;
 			if (gameObject == null && UITooltip.m_tooltip != null)
 			{
-				Transform transform = UITooltip.m_tooltip.transform.Find("ComparisonCanvas");
-				gameObject = ((transform != null) ? ((Component)transform).gameObject : null);
+				Transform transform = UITooltip.m_tooltip.transform.Find(ComparisonBoxName);
+				gameObject = transform != null ? transform.gameObject : null;
 			}
 			// Only an object that was active is remembered, so RestoreComparison never shows
 			// something this class did not hide.
@@ -355,7 +354,7 @@ namespace GC.Client.Trash
 		/// The feature switches itself off when the standalone plugin with this GUID is loaded, so
 		/// the two never both act on the same key press.
 		/// </summary>
-		internal static bool Blocked => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("sollavex.gc_trash");
+		internal static bool Blocked => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Guid);
 
 		internal static bool On
 		{
@@ -383,15 +382,15 @@ namespace GC.Client.Trash
 		{
 			// Nothing runs on a headless server or before the inventory GUI and local player
 			// exist.
-			if (Gc.IsHeadless || !((Object)(object)InventoryGui.instance != (Object)null) || !((Object)(object)Player.m_localPlayer != (Object)null))
+			if (Gc.IsHeadless || InventoryGui.instance == null || Player.m_localPlayer == null)
 			{
 				return;
 			}
 			if (!On)
 			{
-				if ((Object)(object)button != (Object)null)
+				if (button != null)
 				{
-					((Component)button).gameObject.SetActive(false);
+					button.gameObject.SetActive(false);
 				}
 				return;
 			}
@@ -406,17 +405,17 @@ namespace GC.Client.Trash
 		{
 			// The button is created once and afterwards only shown or hidden to follow the
 			// ShowButton setting.
-			if ((Object)(object)button != (Object)null)
+			if (button != null)
 			{
-				((Component)button).gameObject.SetActive(ShowButton.Value);
+				button.gameObject.SetActive(ShowButton.Value);
 				return;
 			}
 			InventoryGui instance = InventoryGui.instance;
 			// The button is cloned from the take-all button, so it can only be built once that
 			// button and the player panel exist.
-			if (!((Object)(object)instance.m_takeAllButton == (Object)null) && !((Object)(object)instance.m_player == (Object)null))
+			if (instance.m_takeAllButton != null && instance.m_player != null)
 			{
-				button = GcUi.CloneButton(instance.m_takeAllButton, ((Component)instance.m_player).transform, "GC_TrashButton", GcLoc.Get("gct_button"), new Vector2(1f, 1f), new Vector2(1f, 0f), ButtonOffset.Value, new Vector2(120f, 32f), OnButton);
+				button = GcUi.CloneButton(instance.m_takeAllButton, instance.m_player.transform, "GC_TrashButton", GcLoc.Get("gct_button"), new Vector2(1f, 1f), new Vector2(1f, 0f), ButtonOffset.Value, new Vector2(120f, 32f), OnButton);
 			}
 		}
 
@@ -441,12 +440,12 @@ namespace GC.Client.Trash
 			InventoryGrid[] grids = new InventoryGrid[2] { instance.m_playerGrid, instance.m_containerGrid };
 			foreach (InventoryGrid grid in grids)
 			{
-				if (((Object)(object)grid == (Object)null) || !((Behaviour)grid).isActiveAndEnabled)
+				if (grid == null || !grid.isActiveAndEnabled)
 				{
 					continue;
 				}
 				InventoryElement hoveredElement = grid.GetHoveredElement();
-				if (!((Object)(object)hoveredElement == (Object)null))
+				if (hoveredElement != null)
 				{
 					ItemDrop.ItemData item = grid.GetItem(hoveredElement.Position);
 					if (item != null)
@@ -475,7 +474,7 @@ namespace GC.Client.Trash
 			// Container items may only be destroyed from the chest currently open, when this
 			// client owns it and the linked view reports healthy; otherwise the request is dropped
 			// silently.
-			if (inventory != localPlayer.GetInventory() && ((Object)(object)currentContainer == (Object)null || currentContainer.GetInventory() != inventory || !currentContainer.IsOwner() || !Gc.LinkedViewHealthy()))
+			if (inventory != localPlayer.GetInventory() && (currentContainer == null || currentContainer.GetInventory() != inventory || !currentContainer.IsOwner() || !Gc.LinkedViewHealthy()))
 			{
 				return;
 			}
@@ -491,7 +490,7 @@ namespace GC.Client.Trash
 			}
 			else
 			{
-				UnifiedPopup.Push((PopupBase)(object)new YesNoPopup(GcLoc.Get("gct_confirm_title"), GcLoc.Get("gct_confirm_text", amount, name), delegate
+				UnifiedPopup.Push(new YesNoPopup(GcLoc.Get("gct_confirm_title"), GcLoc.Get("gct_confirm_text", amount, name), delegate
 				{
 					UnifiedPopup.Pop();
 					// Execute checks again that the item is still in the inventory, because it may
@@ -510,7 +509,7 @@ namespace GC.Client.Trash
 				// to be removed.
 				if (instance.m_dragItem == item)
 				{
-					instance.SetupDragItem((ItemDrop.ItemData)null, (Inventory)null, 1);
+					instance.SetupDragItem(null, null, 1);
 				}
 				string name = Localization.instance.Localize(item.m_shared.m_name);
 				// An amount at or above the stack removes the item object itself; a smaller amount
@@ -525,14 +524,14 @@ namespace GC.Client.Trash
 				}
 				inventory.Changed(false, false);
 				Gc.TopLeft(GcLoc.Get("gct_done", amount, name));
-				Log.LogInfo((object)$"{amount}x {item.m_shared.m_name} vernichtet.");
+				Log.LogInfo($"{amount}x {item.m_shared.m_name} vernichtet.");
 			}
 		}
 	}
 }
 namespace GC.Client.ModVernichten
 {
-	[BepInPlugin("sollavex.gc.vernichten", "GC_Vernichten", "1.8.0")]
+	[BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
 	[BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
 	[BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
 	[NetworkCompatibility(CompatibilityLevel.NotEnforced, VersionStrictness.Minor)]
@@ -545,12 +544,12 @@ namespace GC.Client.ModVernichten
 			Module = GcKern.Register(this, Logger, GcMod.Info);
 			TrashState.Log = Logger;
 			TrashState.Module = Module;
-			Harmony harmony = new Harmony("sollavex.gc.vernichten");
+			Harmony harmony = new Harmony(GcMod.Guid);
 			GC.Client.Trash.Plugin.Init(base.Config, harmony);
 			// Old settings are taken over after Init has bound the entries they are copied into.
 			Module.TakeOverOldSettings();
 			GcMod.PatchAll(harmony);
-			Module.MenuGroup((string key) => GcLoc.Get("gccm_" + key)).Main("trash", GC.Client.Trash.Plugin.Enabled, () => GC.Client.Trash.Plugin.Blocked, "GC_Trash").Sub("trash_confirm", GC.Client.Trash.Plugin.Confirm)
+			Module.MenuGroup(key => GcLoc.Get("gccm_" + key)).Main("trash", GC.Client.Trash.Plugin.Enabled, () => GC.Client.Trash.Plugin.Blocked, GC.Client.Trash.Plugin.ModName).Sub("trash_confirm", GC.Client.Trash.Plugin.Confirm)
 				.Sub("trash_button", GC.Client.Trash.Plugin.ShowButton)
 				.Sub("trash_key", GC.Client.Trash.Plugin.TrashKey);
 		}
@@ -582,11 +581,11 @@ namespace GC.Client.ModVernichten
 
 		public static GcModInfo Info => new GcModInfo
 		{
-			Id = "vernichten",
-			Guid = "sollavex.gc.vernichten",
-			Name = "GC_Vernichten",
-			Version = "1.8.0",
-			Stufe = 2,
+			Id = Id,
+			Guid = Guid,
+			Name = Name,
+			Version = Version,
+			Stufe = Stufe,
 			Seite = GcSeite.AllesClient,
 			Braucht = Array.Empty<string>(),
 			Partner = Array.Empty<string>(),
@@ -605,10 +604,10 @@ namespace GC.Client.ModVernichten
 				{
 					harmony.CreateClassProcessor(type).Patch();
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
 					FailedPatches.Add(type.Name);
-					global::BepInEx.Logging.Logger.CreateLogSource("GC_Vernichten").LogError((object)$"Patch {type.FullName} nicht eingespielt, diese Funktion fehlt: {arg}");
+					BepInEx.Logging.Logger.CreateLogSource(Name).LogError($"Patch {type.FullName} nicht eingespielt, diese Funktion fehlt: {e}");
 				}
 			}
 		}
