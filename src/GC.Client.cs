@@ -532,7 +532,7 @@ namespace GC.Client.Trash
 namespace GC.Client.ModVernichten
 {
 	[BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-	[BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
+	[BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
 	[BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
 	[NetworkCompatibility(CompatibilityLevel.NotEnforced, VersionStrictness.Minor)]
 	public class Plugin : BaseUnityPlugin

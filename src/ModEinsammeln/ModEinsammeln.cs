@@ -34,7 +34,7 @@ namespace GC.Client.ModEinsammeln
             GcMod.PatchAll(harmony);
 
             Module.MenuGroup(k => GcLoc.Get("gccm_" + k), null)
-                .Main("cartcollect", CartCollect.Plugin.Enabled, () => CartCollect.Plugin.Blocked, "GC_CartCollect",
+                .Main("cartcollect", CartCollect.Plugin.Enabled, () => CartCollect.Plugin.Blocked, CartCollect.Plugin.ModName,
                     null, 0)
                     .Sub("cartcollect_range",    CartCollect.Plugin.Range,         1, " m", null)
                     .Sub("cartcollect_matching", CartCollect.Plugin.OnlyMatching,  0, "", null)

@@ -19,7 +19,7 @@ namespace GC.Client.ModSortieren
     /// Die Taste, das Schalten und das Menü sind in GC_Kern. Die alte Einstellungsdatei wird beim ersten Start übernommen.
     /// </summary>
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
 
     [NetworkCompatibility(CompatibilityLevel.ServerMustHaveMod, VersionStrictness.Minor)]
@@ -49,7 +49,7 @@ namespace GC.Client.ModSortieren
 
             /* Einstellungen, HOTKEYS */
             Module.MenuGroup(key => GcLoc.Get("gccm_" + key))
-                .Main("sort",                Sort.Plugin.Enabled, () => Sort.Plugin.Blocked, "GC_Sort")
+                .Main("sort",                Sort.Plugin.Enabled, () => Sort.Plugin.Blocked, Sort.Plugin.ModName)
                 .Sub("sort_mode",            Sort.Plugin.Mode)
                 .Sub("sort_hotbar",          Sort.Plugin.SkipHotbar)
                 .Sub("sort_merge",           Sort.Plugin.MergeStacks)

@@ -20,7 +20,7 @@ namespace GC.Client.ModTraglimit
     /// Die alte Einstellungsdatei wird beim ersten Start übernommen.
     /// </summary>
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.ServerMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
@@ -49,7 +49,7 @@ namespace GC.Client.ModTraglimit
 
             /* Einstellungen, HOTKEYS */
             Module.MenuGroup(key => GcLoc.Get("gccm_" + key))
-                .Main("carrylimit",          CarryLimit.Plugin.Enabled, () => CarryLimit.Plugin.Blocked, "GC_CarryLimit")
+                .Main("carrylimit",          CarryLimit.Plugin.Enabled, () => CarryLimit.Plugin.Blocked, CarryLimit.Plugin.ModName)
                 .Sub("carrylimit_mode",      CarryLimit.Plugin.Mode)
                 .Sub("carrylimit_key",       CarryLimit.Plugin.Key)
                 .Sub("carrylimit_auto",      CarryLimit.Plugin.AutoPickupPartial)
@@ -119,10 +119,7 @@ namespace GC.Client.ModTraglimit
                 catch (Exception e)
                 {
                     FailedPatches.Add(type.Name);
-
-                    string message = $"Patch {type.FullName} nicht eingespielt, diese Funktion fehlt: {e}";
-
-                    Logger.CreateLogSource(Name).LogError(message);
+                    Logger.CreateLogSource(Name).LogError($"Patch {type.FullName} nicht eingespielt, diese Funktion fehlt: {e}");
                 }
 
             }

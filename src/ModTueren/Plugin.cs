@@ -13,7 +13,7 @@ using UnityEngine;
 namespace GC.Client.ModTueren
 {
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-    [BepInDependency("com.jotunn.jotunn")]
+    [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency("sollavex.gc.kern")]
     [NetworkCompatibility(CompatibilityLevel.NotEnforced, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
@@ -29,7 +29,7 @@ namespace GC.Client.ModTueren
             ModStateBridge.Log = Logger;
             ModStateBridge.Module = Module;
 
-            Harmony harmony = new Harmony("sollavex.gc.tueren");
+            Harmony harmony = new Harmony(GcMod.Guid);
 
             // Zuerst die Optionen einlesen, damit der Altbestand danach
             // gezählt und übernommen werden kann.
@@ -40,7 +40,7 @@ namespace GC.Client.ModTueren
             GcMod.PatchAll(harmony);
 
             Module.MenuGroup(key => GcLoc.Get("gccm_" + key), null)
-                .Main("autodoor", AutoDoor.Plugin.Enabled, () => AutoDoor.Plugin.Blocked, "GC_AutoDoor")
+                .Main("autodoor", AutoDoor.Plugin.Enabled, () => AutoDoor.Plugin.Blocked, AutoDoor.Plugin.ModName)
                 .Sub("autodoor_open", AutoDoor.Plugin.OpenDistance, 0.5, " m")
                 .Sub("autodoor_close", AutoDoor.Plugin.CloseDistance, 0.5, " m")
                 .Sub("autodoor_enemy", AutoDoor.Plugin.EnemyRange, 5, " m")
@@ -74,7 +74,7 @@ namespace GC.Client.ModTueren
                 return new GcModInfo
                 {
                     Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe,
-                    Seite = default(GcSeite),
+                    Seite = GcSeite.Client,
                     Braucht = Array.Empty<string>(),
                     Partner = Array.Empty<string>(),
                     Fremd = Array.Empty<string>(),

@@ -8,7 +8,7 @@ namespace GC.Client.ModUmkreisErnte
 {
     // Massenernte: Gedrückthalten der Ernte-Taste sammelt alles Aufsammelbare im Umkreis zugleich.
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.VersionCheckOnly, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
@@ -34,7 +34,7 @@ namespace GC.Client.ModUmkreisErnte
             GcMod.PatchAll(harmony);
 
             Module.MenuGroup(key => GcLoc.Get("gccm_" + key))
-                .Main("massharvest", MassHarvest.Plugin.Enabled, () => MassHarvest.Plugin.Blocked, "GC_MassHarvest")
+                .Main("massharvest", MassHarvest.Plugin.Enabled, () => MassHarvest.Plugin.Blocked, MassHarvest.Plugin.ModName)
                 .Sub("massharvest_radius", MassHarvest.Plugin.Radius, 0.5, " m")
                 .Sub("massharvest_max", MassHarvest.Plugin.MaxPerTick)
                 .Sub("massharvest_all", MassHarvest.Plugin.Everything)

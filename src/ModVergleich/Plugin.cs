@@ -10,7 +10,7 @@ namespace GC.Client.ModVergleich
 {
     // 13 - Compare: Ausrüstungs-Vergleich unter dem Tooltip im Inventar und im Laden.
     [BepInPlugin(GcMod.Guid, GcMod.Name, GcMod.Version)]
-    [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("sollavex.gc.kern", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.VersionCheckOnly, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
