@@ -14,9 +14,11 @@ internal static class Comparison
   private const string Bad = "#F27C7C";
   private const string Neutral = "#BFBFBF";
 
-  private static readonly int[] WornSlots = { 0, 1, 2, 3, 4, 5, 6, 7 };
-  private static readonly int[] EitrSlots = { 0, 1, 2, 3, 4, 5, 6 };
-  private static readonly int[] ArmorSlots = { 2, 3, 4, 5 };
+  private static readonly int[] WornSlots =
+    { Loadout.Right, Loadout.Left, Loadout.Chest, Loadout.Legs, Loadout.Helmet, Loadout.Shoulder, Loadout.Utility, Loadout.Trinket };
+  private static readonly int[] EitrSlots =
+    { Loadout.Right, Loadout.Left, Loadout.Chest, Loadout.Legs, Loadout.Helmet, Loadout.Shoulder, Loadout.Utility };
+  private static readonly int[] ArmorSlots = { Loadout.Chest, Loadout.Legs, Loadout.Helmet, Loadout.Shoulder };
 
   private static readonly (HitData.DamageType Type, string Label)[] ResistTypes =
   {
@@ -139,21 +141,21 @@ internal static class Comparison
     var newWeapon = Weapon(player, after);
     if (!ReferenceEquals(oldWeapon, newWeapon)) Attack(sb, oldWeapon, newWeapon);
 
-    // Slot 8 is compared on its own here and lies outside WornSlots, so it never feeds armour,
-    // modifier, set or effect sums.
-    var bowL = before.Slots[8];
-    var bowR = after.Slots[8];
-    if (!ReferenceEquals(bowL, bowR))
+    // The ammo slot is compared on its own here and lies outside WornSlots, so it never feeds
+    // armour, modifier, set or effect sums.
+    var ammoL = before.Slots[Loadout.Ammo];
+    var ammoR = after.Slots[Loadout.Ammo];
+    if (!ReferenceEquals(ammoL, ammoR))
     {
-      Damage(sb, bowL, bowR);
-      Number(sb, "$item_knockback", bowL != null ? bowL.m_shared.m_attackForce : 0f,
-        bowR != null ? bowR.m_shared.m_attackForce : 0f, true);
+      Damage(sb, ammoL, ammoR);
+      Number(sb, "$item_knockback", ammoL != null ? ammoL.m_shared.m_attackForce : 0f,
+        ammoR != null ? ammoR.m_shared.m_attackForce : 0f, true);
     }
 
     // With no left-hand item, block stats come from the weapon. This includes the unarmed weapon
     // that Weapon falls back to.
-    var shieldL = before.Slots[1] ?? oldWeapon;
-    var shieldR = after.Slots[1] ?? newWeapon;
+    var shieldL = before.Slots[Loadout.Left] ?? oldWeapon;
+    var shieldR = after.Slots[Loadout.Left] ?? newWeapon;
     if (!ReferenceEquals(shieldL, shieldR)) Block(sb, shieldL, shieldR);
 
     Modifiers(sb, before, after);
@@ -175,8 +177,8 @@ internal static class Comparison
 
   private static ItemDrop.ItemData Weapon(Player player, Loadout loadout)
   {
-    var right = loadout.Slots[0];
-    var left = loadout.Slots[1];
+    var right = loadout.Slots[Loadout.Right];
+    var left = loadout.Slots[Loadout.Left];
     if (right != null && right.IsWeapon()) return right;
     // A torch in the left hand never counts as the weapon.
     if (left != null && left.IsWeapon() && left.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Torch) return left;

@@ -34,21 +34,21 @@ namespace GC.Client.Compare
     {
       Loadout loadout = new Loadout();
       ItemDrop.ItemData[] slots = loadout.Slots;
-      slots[0] = player.m_rightItem;
-      slots[1] = player.m_leftItem;
-      slots[2] = player.m_chestItem;
-      slots[3] = player.m_legItem;
-      slots[4] = player.m_helmetItem;
-      slots[5] = player.m_shoulderItem;
-      slots[6] = player.m_utilityItem;
-      slots[7] = player.m_trinketItem;
-      slots[8] = player.m_ammoItem;
+      slots[Right] = player.m_rightItem;
+      slots[Left] = player.m_leftItem;
+      slots[Chest] = player.m_chestItem;
+      slots[Legs] = player.m_legItem;
+      slots[Helmet] = player.m_helmetItem;
+      slots[Shoulder] = player.m_shoulderItem;
+      slots[Utility] = player.m_utilityItem;
+      slots[Trinket] = player.m_trinketItem;
+      slots[Ammo] = player.m_ammoItem;
       // The game nulls the visible pair while stowed and parks what was there
       // in the hidden slots, so the hidden pair is what was equipped.
-      if (slots[0] == null && slots[1] == null && (player.m_hiddenRightItem != null || player.m_hiddenLeftItem != null))
+      if (slots[Right] == null && slots[Left] == null && (player.m_hiddenRightItem != null || player.m_hiddenLeftItem != null))
       {
-        slots[0] = player.m_hiddenRightItem;
-        slots[1] = player.m_hiddenLeftItem;
+        slots[Right] = player.m_hiddenRightItem;
+        slots[Left] = player.m_hiddenLeftItem;
         loadout.Hidden = true;
       }
       return loadout;

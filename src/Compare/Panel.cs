@@ -152,10 +152,10 @@ namespace GC.Client.Compare
     {
       Transform panel = root.transform;
       if (panel.parent != main.transform.parent) return;
-      int main_index = main.transform.GetSiblingIndex();
+      int mainIndex = main.transform.GetSiblingIndex();
       // The panel is only ever moved down to the source tooltip's index, which pushes the tooltip
       // one place later so it is drawn on top.
-      if (panel.GetSiblingIndex() > main_index) panel.SetSiblingIndex(main_index);
+      if (panel.GetSiblingIndex() > mainIndex) panel.SetSiblingIndex(mainIndex);
     }
 
     /// <summary>
@@ -176,9 +176,9 @@ namespace GC.Client.Compare
       }
 
       content.GetWorldCorners(Corners);
-      float anchor_left = Corners[0].x;
-      float anchor_right = Corners[2].x;
-      float anchor_top = Corners[1].y;
+      float anchorLeft = Corners[0].x;
+      float anchorRight = Corners[2].x;
+      float anchorTop = Corners[1].y;
 
       // The scale is reset before measuring so that a squeeze from an earlier frame does not
       // shrink the measured size.
@@ -205,27 +205,27 @@ namespace GC.Client.Compare
 
       // Without a mouse, the aim is the tooltip's own centre, so the tie sends the panel to the
       // right.
-      float aim = ZInput.IsMouseActive() ? ZInput.pointerPosition.x : (anchor_left + anchor_right) / 2f;
-      float pointer_gap = 16f * scale;
+      float aim = ZInput.IsMouseActive() ? ZInput.pointerPosition.x : (anchorLeft + anchorRight) / 2f;
+      float pointerGap = 16f * scale;
       float left;
       // When the pointer is at or left of the tooltip centre, the panel goes right. If it would
       // overflow, it flips to the left of both the tooltip and the pointer.
-      if ((anchor_left + anchor_right) / 2f >= aim)
+      if ((anchorLeft + anchorRight) / 2f >= aim)
       {
-        left = anchor_right + gap;
-        if (left + width > Screen.width) left = Mathf.Min(anchor_left, aim - pointer_gap) - gap - width;
+        left = anchorRight + gap;
+        if (left + width > Screen.width) left = Mathf.Min(anchorLeft, aim - pointerGap) - gap - width;
       }
       else
       {
-        left = anchor_left - gap - width;
+        left = anchorLeft - gap - width;
         // This mirrors the case above: if the panel runs off the left edge, it moves right of both
         // the tooltip and the pointer.
-        if (left < 0f) left = Mathf.Max(anchor_right, aim + pointer_gap) + gap;
+        if (left < 0f) left = Mathf.Max(anchorRight, aim + pointerGap) + gap;
       }
       left = Mathf.Clamp(left, 0f, Mathf.Max(0f, Screen.width - width));
       // The top is kept between the panel height and the screen top so the box fits vertically
       // when possible.
-      float top = Mathf.Clamp(anchor_top, Mathf.Min(height, Screen.height), Screen.height);
+      float top = Mathf.Clamp(anchorTop, Mathf.Min(height, Screen.height), Screen.height);
 
       box.GetWorldCorners(Corners);
       // The panel is moved by the offset of the box's top-left corner, because the box may sit
