@@ -120,7 +120,7 @@ namespace GC.Client.CartCollect
                 // Containers that are open or auto-locked are left alone.
                 if (nview == null || !nview.IsValid() || !nview.IsOwner() || c.IsInUse() || Gc.IsAutoLocked(c)) continue;
                 // The cargo check receives the network view of the cart or ship itself, not of the
-                // container. Line 100 guarantees that one of the two exists.
+                // container. The vehicle check above guarantees that one of the two exists.
                 if (!CargoAllowed(vagon != null ? vagon.GetComponent<ZNetView>() : ship.GetComponent<ZNetView>(), player)) continue;
                 // Load pulls the stored inventory into memory before the free space and contents
                 // are read below.

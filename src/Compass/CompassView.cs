@@ -69,7 +69,6 @@ internal sealed class CompassView
     private readonly List<Item> highlights = new();
     private readonly List<Chat.WorldTextInstance> pings = new();
 
-    // Horizontal spans already taken, one list per label row.
     private static readonly FarFirstComparer FarFirst = new();
     private static readonly HighlightComparer HighlightOrder = new();
     private static readonly string[] BossParts = { "Health", "Name" };
@@ -809,7 +808,7 @@ internal sealed class CompassView
         // The names of the normal markers: only in the first row and only where it is still free.
         NameMode nameMode = Plugin.OtherNames.Value;
         float nameRange = Plugin.NameDistance.Value;
-        float labelRange = Mathf.Max(NearDistance + 1f, (float)Plugin.MaxDistance.Value);
+        float labelRange = Mathf.Max(NearDistance + 1f, Plugin.MaxDistance.Value);
 
         // Walks from the end of the far-first list, so the nearest markers claim row 0 first.
         for (int i = normals.Count - 1; i >= 0; i--)
